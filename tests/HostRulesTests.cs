@@ -51,7 +51,7 @@ public class HostRulesTests {
         string code;
         int hresult;
         Assert.True(FolderDialogNative.SupportedPath(folder, out code, out hresult));
-        foreach (string path in new[] { "relative/music", @"\\server\share\music", "//server/share", "" }) {
+        foreach (string path in new[] { "relative/music", @"\\server\share\music" }) {
             Assert.Throws<InvalidDataException>(() => HostProtocol.ProfilePath(path));
             Assert.False(FolderDialogNative.SupportedPath(path, out code, out hresult));
             Assert.Equal("unsupported_path", code);

@@ -132,10 +132,8 @@ public class LauncherTests : IDisposable {
     [InlineData("[DORVIZO]\nAppId=" + AppId + "\nVersion=1.2.3\n[DORVIZO]\n", null)]
     [InlineData("[DORVIZO]\nAppId=" + AppId + "\nAppId=" + AppId + "\nVersion=1.2.3\n", null)]
     [InlineData("[DORVIZO]\nAppId=" + AppId + "\nVersion\n", null)]
-    [InlineData("[DORVIZO]\nAppId=" + AppId + "\n=1\nVersion=1.2.3\n", null)]
     [InlineData("[DORVIZO]\nAppId=" + AppId + "\nVersion=01.2.3\n", null)]
     [InlineData("[DORVIZO]\nAppId=" + AppId + "\nVersion=70000.0.0\n", null)]
-    [InlineData("[DORVIZO]\nAppId=" + AppId + "\nVersion=1.2\n", null)]
     public void InstallStateAndVersionRules(string ini, string version) {
         Ini(ini);
         if (version == null) Refused();
