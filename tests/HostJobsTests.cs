@@ -56,7 +56,7 @@ public class HostJobsTests {
             session.Open();
             session.Running();
             session.Expect("\"navigation\"", "\"state\":\"ready\"", "\"retry\":true");
-            HostSession.Click(" DORVIZO$", 140, 13, 197, 41);
+            HostSession.Menu("Right Return");
             session.Expect("\"event\":\"command\"", "\"id\":104");
             session.Send("{\"command\":\"status\",\"state\":\"running\",\"text\":\"\",\"update_status\":\"\",\"channel\":\"nightly\",\"update_enabled\":true}");
             session.Expect("\"code\":\"host_protocol\"");
@@ -107,11 +107,12 @@ public class HostJobsTests {
         using (HostSession session = new HostSession()) {
             session.Open();
             session.Running();
-            HostSession.Click(" DORVIZO$", 52, 13, 75, 41, 140, 13, 170, 68);
+            HostSession.Menu("Down Return");
+            HostSession.Menu("Right Down Return");
             session.Expect("\"event\":\"command\"", "\"id\":102");
             session.Expect("\"event\":\"command\"", "\"id\":105");
             string before = HostSession.StatusBar();
-            HostSession.Click(" DORVIZO$", 52, 13, 73, 68, 273, 68);
+            HostSession.Menu("Down Down Right Return");
             Assert.NotEqual(before, HostSession.StatusBar());
             Assert.Equal(0, session.Finish());
         }
@@ -121,7 +122,7 @@ public class HostJobsTests {
     public void QuitMenuAndTitleBarAskTheParentAndCloseOnAcknowledgement() {
         using (HostSession session = new HostSession()) {
             session.Open();
-            HostSession.Click(" DORVIZO$", 52, 13, 96, 102);
+            HostSession.Menu("Down Down Down Return");
             session.Expect("\"event\":\"close-request\"");
             Assert.Equal(0, session.Finish());
         }

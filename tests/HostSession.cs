@@ -117,15 +117,21 @@ internal sealed class HostSession : IDisposable {
         return host.ExitCode;
     }
     /// <summary>
-    /// Clicks points given relative to the first visible window whose name matches, in pairs of x
-    /// and y.
+    /// Clicks a point given relative to the first visible window whose name matches.
     /// </summary>
-    internal static void Click(string name, params int[] points) {
+    internal static void Click(string name, int x, int y) {
         string window = Xdotool("search --sync --onlyvisible --name \"" + name + "\"").Split('\n')[0];
-        for (int i = 0; i + 1 < points.Length; i += 2) {
-            Xdotool("mousemove --window " + window + " " + points[i] + " " + points[i + 1] + " click 1");
-            Thread.Sleep(700);
-        }
+        Xdotool("mousemove --window " + window + " " + x + " " + y + " click 1");
+        Thread.Sleep(700);
+    }
+    /// <summary>
+    /// Opens the DORVIZO menu with a click and goes on with the keys, e.g. "Down Return" for its
+    /// first item or "Right Return" for the first of the update menu.
+    /// </summary>
+    internal static void Menu(string keys) {
+        Click(" DORVIZO$", 52, 13);
+        Xdotool("key --delay 300 " + keys);
+        Thread.Sleep(700);
     }
     /// <summary>
     /// X, Y, WIDTH and HEIGHT of the first visible window whose name matches.
