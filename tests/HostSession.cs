@@ -147,6 +147,9 @@ internal sealed class HostSession : IDisposable {
         int[] window = Geometry(" DORVIZO$");
         return Xdotool("-window root -crop 600x16+" + window[0] + "+" + (window[1] + window[3] - 19) + " txt:-", "import");
     }
+    /// <summary>
+    /// Runs an X tool, xdotool unless another is named, for at most 20 seconds; returns its output.
+    /// </summary>
     internal static string Xdotool(string arguments, string tool = "xdotool") {
         using (Process run = Process.Start(new ProcessStartInfo("timeout", "20 " + tool + " " + arguments) { UseShellExecute = false, RedirectStandardOutput = true })) {
             string output = run.StandardOutput.ReadToEnd().Trim();
