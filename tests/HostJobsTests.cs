@@ -3,7 +3,6 @@
  * Mono and Xvfb with the Core stand-in and a page-actions file (HostSession).
  */
 using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -14,7 +13,7 @@ public class HostJobsTests {
     [InlineData("", "{\"command\":\"initialize\",\"profile\":\"relative/p\"}")]
     [InlineData("--debug", "{\"command\":\"initialize\",\"profile\":\"/tmp/p\"}")]
     public void BadStartIsRefused(string arguments, string line) {
-        ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(HostSession.Root, "001_part/bin/Debug/DorvizoMusicroomHost.exe") + " " + arguments) {
+        ProcessStartInfo info = new ProcessStartInfo("mono", HostSession.HostExe + " " + arguments) {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
         };
         using (Process host = Process.Start(info)) {

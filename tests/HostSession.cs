@@ -17,6 +17,7 @@ using Xunit;
 
 internal sealed class HostSession : IDisposable {
     internal static readonly string Root = FindRoot();
+    internal static readonly string HostExe = Path.Combine(Root, "001_part/bin/Debug/DorvizoMusicroomHost.exe");
     internal readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dorvizo-" + Guid.NewGuid().ToString("N"))).FullName;
     internal readonly string Url;
     internal readonly int Port;
@@ -40,7 +41,7 @@ internal sealed class HostSession : IDisposable {
         Url = core.StandardOutput.ReadLine();
         Port = new Uri(Url).Port;
         File.WriteAllText(Actions, actions);
-        host = Run("mono", Path.Combine(Root, "001_part/bin/Debug/DorvizoMusicroomHost.exe"));
+        host = Run("mono", HostExe);
         Pump(host.StandardOutput, events);
         Pump(host.StandardError, page);
     }

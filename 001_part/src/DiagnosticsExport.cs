@@ -23,7 +23,10 @@ internal static class DiagnosticsExport {
     /// True only for exactly "http://127.0.0.1:PORT/".
     /// </summary>
     internal static bool TrustedRoot(string source, int port) {
-        return port > 0 && String.Equals(source, "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/", StringComparison.Ordinal);
+        return port > 0 && String.Equals(source, Origin(port) + "/", StringComparison.Ordinal);
+    }
+    private static string Origin(int port) {
+        return "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture);
     }
     /// <summary>
     /// Returns the 32-lowercase-hex id of a diagnostics save or cancel message that has exactly
@@ -41,7 +44,7 @@ internal static class DiagnosticsExport {
     /// redirects.
     /// </summary>
     internal static HttpWebRequest CreateLocalRequest(int port, string credential, string route) {
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + route);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Origin(port) + route);
         request.Proxy = null;
         request.AllowAutoRedirect = false;
         request.Headers[HttpRequestHeader.Cookie] = "dorvizo_session=" + credential;
