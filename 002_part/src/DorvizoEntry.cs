@@ -39,6 +39,7 @@ static string Text(IDictionary<string,object> value,string key){return (string)v
 static Dictionary<string,object> Object(byte[] raw){if(raw.Length>262144)throw new IOException("Oversized update record");return Json.Deserialize<Dictionary<string,object>>(new System.Text.UTF8Encoding(false,true).GetString(raw));}
 static byte[] Read(string path){path=Plain(path);if(new FileInfo(path).Length>262144)throw new IOException("Oversized update record");return File.ReadAllBytes(path);}
 static string Hash(string path){using(var s=File.OpenRead(Plain(path)))using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}
+static string Hash(byte[] raw){using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(raw)).Replace("-","").ToLowerInvariant();}
 /// <summary>
 /// The object must hold exactly the listed keys, no more and no fewer, so an unexpected extra field
 /// is an error.
@@ -87,10 +88,10 @@ public static string[] Command(string root,string[] args) {
   if(!new[]{"prepared","snapshotted","installing","launching","recovering","restoring","relaunching","recovery_failed","recovery_blocked"}.Contains(phase))throw new IOException("Unknown recovery phase");
   // The hash of approved.json must match the one in update-entry.json before approved.json itself
   // is trusted and parsed.
-  var entry=Object(Read(Path.Combine(root,"update-entry.json")));Keys(entry,"directory","id","approval_sha256","manifest_sha256");if(!Same(Text(entry,"directory"),directory)||Text(entry,"id")!=id||Hash(Path.Combine(directory,"approved.json"))!=Text(entry,"approval_sha256"))throw new IOException("Unapproved recovery");
-  var approval=Object(Read(Path.Combine(directory,"approved.json")));if(Text(approval,"id")!=id||!Same(Text(approval,"root"),root))throw new IOException("Approval owner mismatch");
-  string worker=Plain(Path.Combine(directory,"worker"));string manifest=Path.Combine(worker,"payload-manifest.json");if(Hash(manifest)!=Text(entry,"manifest_sha256"))throw new IOException("Worker manifest changed");
-  var payload=Object(Read(manifest));var files=(Dictionary<string,object>)payload["files"];var listed=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+  var entry=Object(Read(Path.Combine(root,"update-entry.json")));Keys(entry,"directory","id","approval_sha256","manifest_sha256");var approvalRaw=Read(Path.Combine(directory,"approved.json"));if(!Same(Text(entry,"directory"),directory)||Text(entry,"id")!=id||Hash(approvalRaw)!=Text(entry,"approval_sha256"))throw new IOException("Unapproved recovery");
+  var approval=Object(approvalRaw);if(Text(approval,"id")!=id||!Same(Text(approval,"root"),root))throw new IOException("Approval owner mismatch");
+  string worker=Plain(Path.Combine(directory,"worker"));string manifest=Path.Combine(worker,"payload-manifest.json");var manifestRaw=Read(manifest);if(Hash(manifestRaw)!=Text(entry,"manifest_sha256"))throw new IOException("Worker manifest changed");
+  var payload=Object(manifestRaw);var files=(Dictionary<string,object>)payload["files"];var listed=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   // The case-insensitive set rejects manifest names that differ only by case, which would
   // otherwise name the same file on Windows.
   foreach(var item in files){if(!listed.Add(item.Key)||Hash(Child(worker,item.Key))!=(string)item.Value)throw new IOException("Worker content changed");}
