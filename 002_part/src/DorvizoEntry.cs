@@ -79,7 +79,7 @@ public static string[] Command(string root,string[] args) {
  // value, which is passed on unchecked.
  for(int i=0;i<args.Length;i++)if(args[i]!="--no-browser"){if(args[i]!="--data"&&args[i]!="--bind"&&args[i]!="--port")throw new IOException("Unsupported launch option");if(++i==args.Length)throw new IOException("Missing launch value");}
  string state=Path.Combine(root,"update-state.json");
- if(File.Exists(state)){var base1=Object(Read(state));Keys(base1,"directory","id");string directory=Plain(Text(base1,"directory"));string id=Text(base1,"id");
+ if(File.Exists(state)){var update=Object(Read(state));Keys(update,"directory","id");string directory=Plain(Text(update,"directory"));string id=Text(update,"id");
   if(!Regex.IsMatch(id,"^[0-9a-f]{32}$"))throw new IOException("Invalid transaction id");
   var journal=Object(Read(Path.Combine(directory,"journal.json")));if(!Same(Text(journal,"root"),root)||Text(journal,"id")!=id)throw new IOException("Foreign journal");string phase=Text(journal,"phase");
   // A finished journal falls through to the normal launch, so an update-state.json left behind
@@ -102,8 +102,8 @@ public static string[] Command(string root,string[] args) {
   return new[]{Child(worker,"runtime/pythonw.exe"),"-B","-X","utf8","-m","dorvizo.update_worker","--transaction",directory};
   }
  }
- string app1=Ini(root,"Version");Version(app1);
- return new[]{Plain(Path.Combine(root,"versions",app1,"runtime","pythonw.exe")),"-B","-X","utf8","-m","dorvizo.desktop_windows"}.Concat(args).ToArray();
+ string version=Ini(root,"Version");Version(version);
+ return new[]{Plain(Path.Combine(root,"versions",version,"runtime","pythonw.exe")),"-B","-X","utf8","-m","dorvizo.desktop_windows"}.Concat(args).ToArray();
 }
 /// <summary>
 /// Each entry goes through Plain, so a reparse point anywhere inside the worker folder throws while
