@@ -44,14 +44,14 @@ internal static class PersonalDataExport {
             HostProtocol.Keys(message, "type", "id");
             return null;
         }
-        bool password = message.ContainsKey("export_revision");
+        bool revision = message.ContainsKey("export_revision");
         bool playlists = message.ContainsKey("playlist_ids");
         // The allowed key set depends on which optional fields are present, so each shape is
         // checked against its own key list.
-        if (!password) HostProtocol.Keys(message, "type", "id", "sections");
+        if (!revision) HostProtocol.Keys(message, "type", "id", "sections");
         else if (playlists) HostProtocol.Keys(message, "type", "id", "sections", "export_revision", "playlist_ids");
         else HostProtocol.Keys(message, "type", "id", "sections", "export_revision");
-        if (password && !Regex.IsMatch(message["export_revision"] as string ?? "", "\\A[0-9]{1,20}\\.[0-9a-f]{64}\\z")) throw new InvalidDataException();
+        if (revision && !Regex.IsMatch(message["export_revision"] as string ?? "", "\\A[0-9]{1,20}\\.[0-9a-f]{64}\\z")) throw new InvalidDataException();
         IList requested = message["sections"] as IList;
         // Any action other than cancelPersonalData and savePersonalData is rejected here, after
         // the key check. A list longer than Sections is rejected before any duplicate check.
@@ -76,7 +76,7 @@ internal static class PersonalDataExport {
                 if (!Regex.IsMatch(id ?? "", "\\A[0-9a-f]{32}\\z") || !ids.Add(id)) throw new InvalidDataException();
             }
         }
-        return password ? ExportRoute : "/api/personal-data/export?sections=" + String.Join(",", names.ToArray());
+        return revision ? ExportRoute : "/api/personal-data/export?sections=" + String.Join(",", names.ToArray());
     }
     /// <summary>
     /// Runs Route again with the save action, so a message that fails validation never becomes a
@@ -142,11 +142,11 @@ internal static class DiagnosticDialogNative {
         IntPtr found = IntPtr.Zero;
         int matches = 0;
         WindowCallback callback = delegate (IntPtr window, IntPtr unused) {
-            uint owningThread;
+            uint owningProcess;
             StringBuilder className = new StringBuilder(32);
             // A window matches when it belongs to the given thread, its out id equals this
             // process's id, its GetWindow result equals owner and its class name is "#32770".
-            if (FolderDialogNative.GetWindowThreadProcessId(window, out owningThread) == thread && (int)owningThread == Process.GetCurrentProcess().Id && FolderDialogNative.GetWindow(window, 4u) == owner && GetClassName(window, className, className.Capacity) != 0 && className.ToString() == "#32770") { found = window; matches++; }
+            if (FolderDialogNative.GetWindowThreadProcessId(window, out owningProcess) == thread && (int)owningProcess == Process.GetCurrentProcess().Id && FolderDialogNative.GetWindow(window, FolderDialogNative.GW_OWNER) == owner && GetClassName(window, className, className.Capacity) != 0 && className.ToString() == "#32770") { found = window; matches++; }
             return true;
         };
         EnumThreadWindows(thread, callback, IntPtr.Zero);
