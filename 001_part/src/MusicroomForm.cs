@@ -105,7 +105,7 @@ internal sealed class MusicroomForm : Form {
     private bool bootstrapNavigationPending;
     private bool firstNavigationCompleted;
     /// <summary>
-    /// Starts at zero and is set to 1 on every failure path. No code shown here ever resets it.
+    /// Starts at zero and is set to 1 on every failure path. Nothing resets it.
     /// </summary>
     internal int ExitStatus;
     private readonly Timer pickerTimer;
@@ -503,9 +503,9 @@ internal sealed class MusicroomForm : Form {
         };
         bool fits = false;
         try {
-            int encodedLimit = Encoding.UTF8.GetByteCount(HostProtocol.Json.Serialize(payload)) +
+            int encodedSize = Encoding.UTF8.GetByteCount(HostProtocol.Json.Serialize(payload)) +
                 Encoding.UTF8.GetByteCount(Console.Out.NewLine);
-            fits = encodedLimit <= 32768;
+            fits = encodedSize <= 32768;
         }
         catch (ArgumentException) { }
         catch (InvalidOperationException) { }
@@ -746,7 +746,7 @@ internal sealed class MusicroomForm : Form {
             }
             diagnosticsWindow = dialogWindow;
         }
-        uint threadId;
+        uint pid;
         // Cancels in the same two steps as the picker. A COM Close comes first, and once that has
         // been attempted, or when no COM dialog exists, one native cancel is tried after the
         // window, process and owner have been re-verified.
@@ -760,8 +760,8 @@ internal sealed class MusicroomForm : Form {
             }
             else if (dialogWindow != IntPtr.Zero && !diagnosticsNativeCancelAttempted &&
                      FolderDialogNative.IsWindow(dialogWindow) && dialogWindow == diagnosticsWindow &&
-                     FolderDialogNative.GetWindowThreadProcessId(dialogWindow, out threadId) == uiThread &&
-                     (int)threadId == Process.GetCurrentProcess().Id &&
+                     FolderDialogNative.GetWindowThreadProcessId(dialogWindow, out pid) == uiThread &&
+                     (int)pid == Process.GetCurrentProcess().Id &&
                      FolderDialogNative.GetWindow(dialogWindow, FolderDialogNative.GW_OWNER) == owner &&
                      !FolderDialogNative.IsWindowEnabled(owner)) {
                 diagnosticsNativeCancelAttempted = true;
@@ -913,10 +913,10 @@ internal sealed class MusicroomForm : Form {
             raw = e.WebMessageAsJson;
             // The raw JSON is limited to 1004096 characters and a nesting depth of 4 before any
             // field is read.
-            if (string.IsNullOrEmpty(raw) || raw.Length > 1004096)
+            if (string.IsNullOrEmpty(raw) || raw.Length > PersonalDataExport.MaximumMessageChars)
                 throw new InvalidDataException();
             message = new JavaScriptSerializer {
-                MaxJsonLength = 1004096, RecursionLimit = 4
+                MaxJsonLength = PersonalDataExport.MaximumMessageChars, RecursionLimit = 4
             }.Deserialize<Dictionary<string, object>>(raw);
             requestedType = HostProtocol.Text(message, "type", 32);
             personalData = requestedType == "savePersonalData" || requestedType == "cancelPersonalData";
@@ -964,9 +964,9 @@ internal sealed class MusicroomForm : Form {
         stage = "preparing";
         int? savedBytes = null;
         try {
-            string origin2 = MusicroomForm.CanonicalOrigin(approvedPort) + route;
+            string cookieUri = MusicroomForm.CanonicalOrigin(approvedPort) + route;
             if (!personalData) DiagnosticsProgress(id, "preparing");
-            Task<List<CoreWebView2Cookie>> cookiesTask = view.CoreWebView2.CookieManager.GetCookiesAsync(origin2);
+            Task<List<CoreWebView2Cookie>> cookiesTask = view.CoreWebView2.CookieManager.GetCookiesAsync(cookieUri);
             // The cookie read is limited to 5 seconds while the stage is still "preparing", so a
             // slow read reports "preparing_timeout". The abandoned task's exception is observed
             // later so that it does not go unobserved.
@@ -1197,9 +1197,9 @@ internal sealed class MusicroomForm : Form {
         }
     }
 
-    private void InitializationFailed(string code, string korean) {
+    private void InitializationFailed(string code, string message) {
         ExitStatus = 1;
-        waiting.Text = korean;
+        waiting.Text = message;
         serviceStatus.Text = "음악실 화면을 시작하지 못했습니다.";
         HostProtocol.Emit("error", "code", code);
         RequestClose();
