@@ -17,7 +17,7 @@ using Xunit;
 
 internal sealed class HostSession : IDisposable {
     internal static readonly string Root = FindRoot();
-    internal static readonly string HostExe = Path.Combine(Root, "001_part/bin/Debug/DorvizoMusicroomHost.exe");
+    internal static readonly string HostExe = Path.Combine(Root, "DorvizoMusicroomHost/bin/Debug/DorvizoMusicroomHost.exe");
     internal readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dorvizo-" + Guid.NewGuid().ToString("N"))).FullName;
     internal readonly string Url;
     internal readonly int Port;

@@ -70,7 +70,7 @@ public class LauncherTests : IDisposable {
     /// </summary>
     private int Launch(params string[] args) {
         string launcher = Path.Combine(root, "DorvizoEntry");
-        File.Copy(Path.Combine(HostSession.Root, "002_part/bin/Debug/DorvizoEntry"), launcher);
+        File.Copy(Path.Combine(HostSession.Root, "DorvizoEntry/bin/Debug/DorvizoEntry"), launcher);
         Process.Start("ln", "-s \"" + root + "\" \"" + Path.Combine(local, "Gyeol") + "\"").WaitForExit();
         ProcessStartInfo info = new ProcessStartInfo(launcher, String.Join(" ", args)) { UseShellExecute = false };
         info.EnvironmentVariables["XDG_DATA_HOME"] = local;
